@@ -215,7 +215,7 @@ namespace EMail
         {
             bool bolSuccess = true;
 
-            if ((MailFrom == "") || (MailServer == "" || (strMailSer != "" && strMailSer.IndexOf('Ê') == 0)))
+            if ((MailFrom == "") || (MailServer == "" || (MailServer != "" && MailServer.IndexOf('Ê') == 0)))
             {
                 if (ShowMsg)
                 {
