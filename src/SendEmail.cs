@@ -444,8 +444,8 @@ namespace EMail
                 httpWebRequest.Headers.Add("Authorization", "Zoho-enczapikey " + Token);
 
 
-                JObject JOJson = JObject.Parse("{'template_alias':'" + TemplateKey + "','bounce_address':'" + BounceMailID + "','from': { 'address': '" + MailFrom + "','name':'" + displayName + "'},'to': [{'email_address': {'address': '" + MailTo + "','name': ''},'merge_info':" + Body + "}]}");
-                byte[] requestPayload = (new ASCIIEncoding()).GetBytes(JOJson.ToString());
+                JObject JOJson = new JObject { ["template_alias"] = TemplateKey, ["bounce_address"] = BounceMailID, ["from"] = new JObject { ["address"] = MailFrom, ["name"] = displayName }, ["to"] = new JArray(new JObject { ["email_address"] = new JObject { ["address"] = MailTo, ["name"] = "" }, ["merge_info"] = JToken.Parse(Body) }) };
+                byte[] requestPayload = (new UTF8Encoding()).GetBytes(JOJson.ToString());
                 Stream stm = httpWebRequest.GetRequestStream();
                 stm.Write(requestPayload, 0, requestPayload.Length);
                 stm.Close();

@@ -89,6 +89,8 @@ public class ServerTests
         var mail = new SendEmail();
         Assert.Equal("", mail.SendDirectMailAPI("to6@example.com", "{'name':'Ann','number':'42'}", "invoice"));
         Assert.Contains("Dear Ann,</p><p>your invoice 42", Mailbox("to6@example.com").Single());
+        Assert.Equal("", mail.SendDirectMailAPI("o'brien@example.com", "{'name':'Zoë','number':'43'}", "invoice"));
+        Assert.Contains("Dear Zoë,", Mailbox("o'brien@example.com").Single());
         Assert.Equal("Template 'nope' not found", mail.SendDirectMailAPI("to6@example.com", "{}", "nope"));
     }
 
