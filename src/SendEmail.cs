@@ -195,6 +195,7 @@ namespace EMail
                 }
                 catch (Exception ex)
                 {
+                    bolSuccess = false;
                     if (ex.Message.ToLower().Contains("string is not in the form required for an e-mail address"))
                     {
                         bolSuccess = true;
@@ -204,7 +205,7 @@ namespace EMail
                     if (ShowMsg)
                     {
                         ShowRetryCancel = true;
-                        bolSuccess = false; ErrorMessage = ex.Message + "\r\nInner Exception:" + (ex.InnerException != null ? ex.InnerException.ToString() : "");
+                        ErrorMessage = ex.Message + "\r\nInner Exception:" + (ex.InnerException != null ? ex.InnerException.ToString() : "");
                     }
 
                 }
@@ -410,6 +411,7 @@ namespace EMail
             }
             catch (Exception ex)
             {
+                bolSuccess = false;
                 if (ex.Message.ToLower().Contains("string is not in the form required for an e-mail address"))
                 {
                     bolSuccess = true;
@@ -419,7 +421,7 @@ namespace EMail
                     if (ShowMsg)
                 {
                     ShowRetryCancel = true;
-                    bolSuccess = false; ErrorMessage = ex.Message + "\r\nInner Exception:" + (ex.InnerException != null ? ex.InnerException.ToString() : "");
+                    ErrorMessage = ex.Message + "\r\nInner Exception:" + (ex.InnerException != null ? ex.InnerException.ToString() : "");
                 }
 
             }

@@ -39,7 +39,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public void SendMailFromNoAddressSucceedsWithStatusC()
+    public void SendMailFromNoAddressSucceedsWithStatusCAndOtherSetupErrorsFail()
     {
         var mail = new SendEmail();
         mail.SetMailSettings("not an address", "pw", "localhost:1ÊFalse", "");
@@ -47,6 +47,9 @@ public class SettingsTests
         string status = "", error = "";
         Assert.True(mail.SendMail("to@example.com", "", "", "s", "m", ref showMsg, ref retry, ref status, ref error));
         Assert.Equal("C", status);
+        mail.SetMailSettings("erp@example.com", "pw", "localhost:0ÊFalse", "");
+        showMsg = false;
+        Assert.False(mail.SendMail("to@example.com", "", "", "s", "m", ref showMsg, ref retry, ref status, ref error));
     }
 
     [Fact]
