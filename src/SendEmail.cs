@@ -103,6 +103,7 @@ namespace EMail
                     objMail.To.Clear();
                     objMail.CC.Clear();
                     objMail.Bcc.Clear();
+                    objMail.Body = "";
 
                     objMail.From = ToAddress;
                     objMail.To.Add(MailTo);
@@ -243,7 +244,10 @@ namespace EMail
                     objMail.CC.Clear();
                     objMail.Bcc.Clear();
 
-                    objMail.Attachments.Clear();
+                    ClearAttachment();
+                    objMail.Subject = "";
+                    objMail.Body = "";
+                    objMail.IsBodyHtml = false;
 
 
                     objMail.From = ToAddress;

@@ -56,6 +56,8 @@ public class ServerTests
         Assert.Contains("a.txt", eml);
         Assert.Contains("b.txt", eml);
         Assert.Contains("Regards", eml);
+        Assert.True(mail.SendMail("erp@example.com", "pw", "localhost", "to3b@example.com", "", "", "", "", "", true, ref error, ref okCancel, ""));
+        Assert.DoesNotContain("Hello", Mailbox("to3b@example.com").Single());
     }
 
     [Fact]
