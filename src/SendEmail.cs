@@ -76,6 +76,7 @@ namespace EMail
                     string strPortno = "";
                     string MailServerName = "";
                     string strMailSign = "";
+                    string strMailSer = this.strMailSer; // a copy, so that the field keeps its SSL flag for the next send
                     if (strMailSer.IndexOf('Ê') >= 0)
                     {
                         bEnableSSL = BrironexConvert.ToBoolean(strMailSer.Substring(strMailSer.IndexOf('Ê') + 1));
