@@ -28,7 +28,7 @@ namespace EMail
         public string StrMailSign = "";
         public void Dispose()
         {
-
+            objMail.Dispose();
         }
         public void SetMailSettings()
         {
@@ -194,6 +194,7 @@ namespace EMail
 							}
 						}
 					}
+                    objSmtpClient.Dispose();
                 }
                 catch (Exception ex)
                 {
@@ -322,6 +323,7 @@ namespace EMail
                             bolSuccess = false;
                         }
                     }
+                    objSmtpClient.Dispose();
                 }
                 catch (Exception ex)
                 {
@@ -413,6 +415,7 @@ namespace EMail
                     }
                     bolSuccess = false;
                 }
+                objSmtpClient.Dispose();
             }
             catch (Exception ex)
             {
@@ -453,14 +456,14 @@ namespace EMail
 
                 JObject JOJson = new JObject { ["template_alias"] = TemplateKey, ["bounce_address"] = BounceMailID, ["from"] = new JObject { ["address"] = MailFrom, ["name"] = displayName }, ["to"] = new JArray(new JObject { ["email_address"] = new JObject { ["address"] = MailTo, ["name"] = "" }, ["merge_info"] = JToken.Parse(Body) }) };
                 byte[] requestPayload = (new UTF8Encoding()).GetBytes(JOJson.ToString());
-                Stream stm = httpWebRequest.GetRequestStream();
-                stm.Write(requestPayload, 0, requestPayload.Length);
-                stm.Close();
+                using (Stream stm = httpWebRequest.GetRequestStream())
+                    stm.Write(requestPayload, 0, requestPayload.Length);
 
-                HttpWebResponse httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                Stream respStr = httpResponse.GetResponseStream();
-                StreamReader readStream = new StreamReader((Stream)respStr);
-                string response = readStream.ReadToEnd();
+                string response;
+                using (HttpWebResponse httpResponse = (HttpWebResponse)httpWebRequest.GetResponse())
+                using (Stream respStr = httpResponse.GetResponseStream())
+                using (StreamReader readStream = new StreamReader((Stream)respStr))
+                    response = readStream.ReadToEnd();
                 var jsonResult = BrironexJsonConvert.DeserializeObject<Root>(response);
 
                 if (jsonResult.message != "OK")
