@@ -26,6 +26,7 @@ namespace EMail
         string strPath = SystemClass.General.gblstrExecutableDir + "\\email.sys";
         public string MailFrom = "";
         public string StrMailSign = "";
+        static readonly string ApiToken = Environment.GetEnvironmentVariable("ZEPTOMAIL_API_TOKEN") ?? "<ZEPTOMAIL_API_TOKEN>";
         public void Dispose()
         {
             objMail.Dispose();
@@ -371,7 +372,7 @@ namespace EMail
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 MailMessage objMail = new MailMessage();
                 MailAddress ToAddress = new MailAddress("clientmail@notifications.vendor.example", "ERP Notification Team");
-                NetworkCredential networkCredential = new NetworkCredential("emailapikey", "<ZEPTOMAIL_API_TOKEN>");
+                NetworkCredential networkCredential = new NetworkCredential("emailapikey", ApiToken);
                 SmtpClient objSmtpClient = new SmtpClient("smtp.zeptomail.com");
                 objSmtpClient.UseDefaultCredentials = false;
                 objSmtpClient.EnableSsl = true;
@@ -437,7 +438,7 @@ namespace EMail
         }
         public string SendDirectMailAPI(string MailTo, string Body ,string TemplateKey)
         {
-            string Token = "<ZEPTOMAIL_API_TOKEN>";
+            string Token = ApiToken;
             string BounceMailID = "noreply@bounce.notifications.vendor.example";
             string ErrorMessage = "";
             try
