@@ -4,7 +4,6 @@ using System.IO;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Text;
-using Newtonsoft.Json;
 
 // The shared library of the ERP's programs, with the members that SendEmail.cs calls.
 namespace GeneralClass
@@ -62,35 +61,6 @@ namespace GeneralClass
                     DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\t" + intErrNo + "\t" + strSource + "\t" + strMessage + "\t"
                     + (ex == null ? "" : ex.ToString().Replace(Environment.NewLine, " | ")) + Environment.NewLine);
             }
-        }
-    }
-
-    public static class BrironexConvert
-    {
-        public static bool ToBoolean(object objValue)
-        {
-            bool bolValue;
-            return bool.TryParse(ToString(objValue).Trim(), out bolValue) && bolValue;
-        }
-
-        public static short ToInt16(object objValue)
-        {
-            short intValue;
-            short.TryParse(ToString(objValue).Trim(), out intValue);
-            return intValue;
-        }
-
-        public static string ToString(object objValue)
-        {
-            return objValue == null || objValue == DBNull.Value ? "" : objValue.ToString();
-        }
-    }
-
-    public static class BrironexJsonConvert
-    {
-        public static T DeserializeObject<T>(string strJson)
-        {
-            return JsonConvert.DeserializeObject<T>(strJson);
         }
     }
 }

@@ -80,7 +80,7 @@ namespace EMail
                     string strMailSer = this.strMailSer; // a copy, so that the field keeps its SSL flag for the next send
                     if (strMailSer.IndexOf('Ê') >= 0)
                     {
-                        bEnableSSL = BrironexConvert.ToBoolean(strMailSer.Substring(strMailSer.IndexOf('Ê') + 1));
+                        bEnableSSL = Convert.ToBoolean(strMailSer.Substring(strMailSer.IndexOf('Ê') + 1));
                         strMailSer = strMailSer.Substring(0, strMailSer.IndexOf('Ê'));
                     }
 
@@ -100,7 +100,7 @@ namespace EMail
 
 
                     if (strPortno != "")
-                    { objSmtpClient.Port = BrironexConvert.ToInt16(strPortno); }
+                    { objSmtpClient.Port = Convert.ToInt16(strPortno); }
 
                     objMail.To.Clear();
                     objMail.CC.Clear();
@@ -123,7 +123,7 @@ namespace EMail
                         {
                             objMail.IsBodyHtml = true;
                         }
-                        else if (BrironexConvert.ToString(strMailSign).Length > 0)
+                        else if (Convert.ToString(strMailSign).Length > 0)
                         {
                             if (!Message.Contains(strMailSign))
                             {
@@ -273,7 +273,7 @@ namespace EMail
                         }
                         else
                         {
-                            if(BrironexConvert.ToString(MailSign).Length > 0)
+                            if(Convert.ToString(MailSign).Length > 0)
                             {
                                 if (!Message.Contains(MailSign))
                                 {
@@ -465,7 +465,7 @@ namespace EMail
                 using (Stream respStr = httpResponse.GetResponseStream())
                 using (StreamReader readStream = new StreamReader((Stream)respStr))
                     response = readStream.ReadToEnd();
-                var jsonResult = BrironexJsonConvert.DeserializeObject<Root>(response);
+                var jsonResult = JsonConvert.DeserializeObject<Root>(response);
 
                 if (jsonResult.message != "OK")
                 {
