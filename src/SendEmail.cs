@@ -94,7 +94,7 @@ namespace EMail
 
                     strMailSign = StrMailSign;
 
-                    MailAddress ToAddress = new MailAddress(MailFrom);
+                    MailAddress FromAddress = new MailAddress(MailFrom);
                     
                     SmtpClient objSmtpClient = new SmtpClient(MailServerName);
 
@@ -107,7 +107,7 @@ namespace EMail
                     objMail.Bcc.Clear();
                     objMail.Body = "";
 
-                    objMail.From = ToAddress;
+                    objMail.From = FromAddress;
                     objMail.To.Add(MailTo);
 
                     if (MailCC.Trim().Length != 0)
@@ -240,7 +240,7 @@ namespace EMail
             {
                 try
                 {
-                    MailAddress ToAddress = new MailAddress(MailFrom);
+                    MailAddress FromAddress = new MailAddress(MailFrom);
                     SmtpClient objSmtpClient = new SmtpClient(MailServer, 587);
 
                     objMail.To.Clear();
@@ -253,7 +253,7 @@ namespace EMail
                     objMail.IsBodyHtml = false;
 
 
-                    objMail.From = ToAddress;
+                    objMail.From = FromAddress;
                     objMail.To.Add(MailTo);
 
                     if (MailCC.Trim().Length != 0)
@@ -342,8 +342,8 @@ namespace EMail
         }
         public void AddAttachment(string strFile)
         {
-            System.Net.Mail.Attachment objMailAttachmnmet = new System.Net.Mail.Attachment(strFile);
-            objMail.Attachments.Add(objMailAttachmnmet);
+            System.Net.Mail.Attachment objMailAttachment = new System.Net.Mail.Attachment(strFile);
+            objMail.Attachments.Add(objMailAttachment);
         }
 
         public void ClearAttachment()
@@ -371,7 +371,7 @@ namespace EMail
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 MailMessage objMail = new MailMessage();
-                MailAddress ToAddress = new MailAddress("clientmail@notifications.vendor.example", "ERP Notification Team");
+                MailAddress FromAddress = new MailAddress("clientmail@notifications.vendor.example", "ERP Notification Team");
                 NetworkCredential networkCredential = new NetworkCredential("emailapikey", ApiToken);
                 SmtpClient objSmtpClient = new SmtpClient("smtp.zeptomail.com");
                 objSmtpClient.UseDefaultCredentials = false;
@@ -384,7 +384,7 @@ namespace EMail
                 objMail.CC.Clear();
                 objMail.Bcc.Clear();
 
-                objMail.From = ToAddress;
+                objMail.From = FromAddress;
                 objMail.To.Add(MailTo);
 
                 if (MailCC.Trim().Length != 0)
