@@ -42,9 +42,9 @@ namespace EMail
             }
             else
             {
-                if (File.Exists(SystemClass.General.gblstrExecutableDir + "\\email.sys") == true)
+                if (File.Exists(strPath))
                 {
-                    TextReader tr = new StreamReader(SystemClass.General.gblstrExecutableDir + "\\email.sys");
+                    TextReader tr = new StreamReader(strPath);
                     MailFrom = tr.ReadLine().ToString();
                     strPass = tr.ReadLine().ToString();
                     strMailSer = tr.ReadLine().ToString();
@@ -76,7 +76,6 @@ namespace EMail
                     bool bEnableSSL = true;
                     string strPortno = "";
                     string MailServerName = "";
-                    string strMailSign = "";
                     string strMailSer = this.strMailSer; // a copy, so that the field keeps its SSL flag for the next send
                     if (strMailSer.IndexOf('Ê') >= 0)
                     {
@@ -91,8 +90,6 @@ namespace EMail
                     }
                     else
                     { MailServerName = strMailSer; }
-
-                    strMailSign = StrMailSign;
 
                     MailAddress FromAddress = new MailAddress(MailFrom);
                     
@@ -123,11 +120,11 @@ namespace EMail
                         {
                             objMail.IsBodyHtml = true;
                         }
-                        else if (Convert.ToString(strMailSign).Length > 0)
+                        else if (Convert.ToString(StrMailSign).Length > 0)
                         {
-                            if (!Message.Contains(strMailSign))
+                            if (!Message.Contains(StrMailSign))
                             {
-                                Message = Message + "\n" + strMailSign;
+                                Message = Message + "\n" + StrMailSign;
                             }
                         }
                         objMail.IsBodyHtml = true;
@@ -438,7 +435,6 @@ namespace EMail
         }
         public string SendDirectMailAPI(string MailTo, string Body ,string TemplateKey)
         {
-            string Token = ApiToken;
             string BounceMailID = "noreply@bounce.notifications.vendor.example";
             string ErrorMessage = "";
             try
@@ -452,7 +448,7 @@ namespace EMail
                 httpWebRequest.Method = "POST";
                 httpWebRequest.PreAuthenticate = true;
 
-                httpWebRequest.Headers.Add("Authorization", "Zoho-enczapikey " + Token);
+                httpWebRequest.Headers.Add("Authorization", "Zoho-enczapikey " + ApiToken);
 
 
                 JObject JOJson = new JObject { ["template_alias"] = TemplateKey, ["bounce_address"] = BounceMailID, ["from"] = new JObject { ["address"] = MailFrom, ["name"] = displayName }, ["to"] = new JArray(new JObject { ["email_address"] = new JObject { ["address"] = MailTo, ["name"] = "" }, ["merge_info"] = JToken.Parse(Body) }) };
@@ -463,7 +459,7 @@ namespace EMail
                 string response;
                 using (HttpWebResponse httpResponse = (HttpWebResponse)httpWebRequest.GetResponse())
                 using (Stream respStr = httpResponse.GetResponseStream())
-                using (StreamReader readStream = new StreamReader((Stream)respStr))
+                using (StreamReader readStream = new StreamReader(respStr))
                     response = readStream.ReadToEnd();
                 var jsonResult = JsonConvert.DeserializeObject<Root>(response);
 
